@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace VeldeNex.Capture.Infrastructure;
+
+public sealed record DeviceRegistrationRequest(
+    string MerchantAccountId,
+    string DeviceKey,
+    string DisplayName,
+    string Platform,
+    string AppVersion,
+    IReadOnlyList<string> Capabilities);
+
+public sealed record CaptureDeviceRegistration(
+    string Id,
+    string MerchantAccountId,
+    string MerchantAccountName,
+    string DeviceKey,
+    string DisplayName,
+    string Platform,
+    string AppVersion,
+    string Status,
+    IReadOnlyList<string> Capabilities,
+    DateTimeOffset LastHeartbeatAt,
+    bool Healthy);
+
+public sealed record CaptureMember(
+    string Id,
+    string DisplayName,
+    string TenantId,
+    string TenantName,
+    IReadOnlyList<string> Roles);

@@ -1,0 +1,11 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using VeldeNex.Capture.Core;
+
+namespace VeldeNex.Capture.Infrastructure;
+
+public sealed class CaptureApiException : CaptureUploadRejectedException
+{
+    public CaptureApiException(string code, string message, bool retryable) : base(code, message, retryable) { }
+}

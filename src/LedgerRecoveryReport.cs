@@ -1,0 +1,16 @@
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Security.Cryptography;
+using Microsoft.Data.Sqlite;
+using VeldeNex.Capture.Core.Contracts;
+using VeldeNex.Capture.Core.Models;
+
+namespace VeldeNex.Capture.Infrastructure;
+
+public sealed record LedgerRecoveryReport(
+    string PreservedSourcePath,
+    string ActiveDatabasePath,
+    IReadOnlyDictionary<string, int> RecoveredRows,
+    IReadOnlyList<string> IncompleteTables,
+    DateTimeOffset RecoveredAt,
+    string IntegrityError);
