@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
-using VeldeNex.Capture.Core.Contracts;
-using VeldeNex.Capture.Core.Models;
 
 namespace VeldeNex.Capture.Infrastructure;
 

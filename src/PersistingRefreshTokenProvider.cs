@@ -56,7 +56,7 @@ public sealed class PersistingRefreshTokenProvider : IAccessTokenProvider, IDisp
                 throw new CaptureApiException(
                     envelope?.Error?.Code ?? $"HTTP_{(int)response.StatusCode}",
                     envelope?.Error?.Message ?? "无法刷新采集客户端登录",
-                    Retryable: false);
+                    retryable: false);
             }
 
             _accessToken = envelope.Data.AccessToken;

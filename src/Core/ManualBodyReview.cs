@@ -1,0 +1,5 @@
+namespace VeldeNex.Capture.Core;
+
+public sealed record ManualBodyReviewPlan;
+
+public sealed record ManualBodyConfirmation;

@@ -1,0 +1,3 @@
+namespace VeldeNex.Capture.Infrastructure;
+
+public sealed record RefreshedTokenPair(string AccessToken, string RefreshToken);
