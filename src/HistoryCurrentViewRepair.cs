@@ -28,7 +28,7 @@ public static class HistoryCurrentViewRepair
             contactKey,
             token);
         var run = journal.Checkpoint;
-        if (plan.Status != HistoryOrderingRepairStatus.CurrentViewRecognitionRequired)
+        if (plan.Status != HistoryOrderingRepairPlanStatus.Ready)
         {
             return new HistoryCurrentViewRepairResult(
                 0,
@@ -187,7 +187,7 @@ public static class HistoryCurrentViewRepair
 
                 return Task.FromResult(secondObservation.Recognition);
             },
-            maxSources: 1,
+            parallelism: 1,
             token);
         return new HistoryCurrentViewRepairResult(
             recovered.LinkedSources,
