@@ -132,7 +132,7 @@ public sealed class AesFrameSpool
         cancellationToken.ThrowIfCancellationRequested();
         IReadOnlyList<string> references = Directory.Exists(directory)
             ? Directory.EnumerateFiles(directory, "*" + Extension).Select(path => Path.GetFileName(path))
-                .Where(name => name.EndsWith(Extension, StringComparison.Ordinal)).Order(StringComparer.Ordinal).ToArray()
+                .Order(StringComparer.Ordinal).ToArray()
             : [];
         return Task.FromResult(references);
     }

@@ -17,6 +17,7 @@ public sealed class HistoryRunReplay
     {
         _runId = runId;
         LastSequence = pages.Count;
+        // A bridge is no page: an occurrence first seen on one counts as seen on page 0.
         (_target, _order) = Order(
             pages.Select(page => (page.Sequence, page.ConfirmedMessages))
                 .Concat(bridges.Select(bridge => (0L, bridge.Messages))));
