@@ -51,7 +51,11 @@ using (var quota = new HistoryStorageQuota(historyRoot))
 
     HistoricalContextSnapshot? committed = null;
     var status = await HistoryRunRecovery.TryCommitProcessedAsync(journal,
-        (snapshot, _) => Task.FromResult((committed = snapshot) is not null), CancellationToken.None);
+        (snapshot, _) =>
+        {
+            committed = snapshot;
+            return Task.FromResult(true);
+        }, CancellationToken.None);
     Console.WriteLine($"commit: {status}");
     foreach (var message in committed?.Messages ?? [])
         Console.WriteLine($"{message.Sender}: {message.Text}");
