@@ -45,10 +45,9 @@ public sealed class AesFrameSpool
         ArgumentNullException.ThrowIfNull(frame);
         ArgumentException.ThrowIfNullOrWhiteSpace(frame.FrameId);
         var reference = frame.FrameId.Replace(':', '_') + Extension;
-        if (reference != Path.GetFileName(reference))
-            throw new InvalidDataException("帧编号不能用作文件名。");
+        var path = ChildPath(FramesPath, reference);
         Directory.CreateDirectory(FramesPath);
-        await EncryptedRunFile.WriteAsync(_quota, _key, Path.Combine(FramesPath, reference), frame,
+        await EncryptedRunFile.WriteAsync(_quota, _key, path, frame,
             captureFrame: true, overwrite: false, cancellationToken);
         return reference;
     }
