@@ -125,7 +125,7 @@ public sealed class DataStorageLocationStore
                 synchronizeHistory);
             WriteAtomic(JournalName, journal);
         }
-        else if (!string.Equals(Path.GetFullPath(destination), journal.Target.Directory, StringComparison.OrdinalIgnoreCase))
+        else if (!string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(destination)), journal.Target.Directory, StringComparison.OrdinalIgnoreCase))
             throw new IOException("存在未完成迁移，请先继续原迁移，不能切换到另一个目录。");
         ValidateNewTarget(journal.Target.Directory);
         if (Overlaps(journal.Source, journal.Target.Directory) || Overlaps(_bootstrap, journal.Target.Directory))
