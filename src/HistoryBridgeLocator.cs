@@ -21,7 +21,7 @@ public static class HistoryBridgeLocator
         ArgumentException.ThrowIfNullOrWhiteSpace(contactKey);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(firstSequence);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(pageCount);
-        ArgumentOutOfRangeException.ThrowIfGreaterThan(pageCount, 64);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(pageCount, HistoryBridgePageMatcher.MaximumReferencePages);
         cancellationToken.ThrowIfCancellationRequested();
 
         var checkpoint = journal.Checkpoint;

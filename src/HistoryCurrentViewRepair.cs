@@ -35,7 +35,8 @@ public static class HistoryCurrentViewRepair
                 plan.Status.ToString());
         }
 
-        if (run.OrderingRepairSourceCount >= 64 || run.OrderingBridgeCount >= 64)
+        if (run.OrderingRepairSourceCount >= HistoryRunJournal.MaximumOrderingEvidence
+            || run.OrderingBridgeCount >= HistoryRunJournal.MaximumOrderingEvidence)
         {
             return new HistoryCurrentViewRepairResult(0, "REPAIR_SOURCE_LIMIT");
         }

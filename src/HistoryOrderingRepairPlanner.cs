@@ -55,7 +55,7 @@ public static class HistoryOrderingRepairPlanner
             return Plan(HistoryOrderingRepairPlanStatus.NeedsCaptureBoundary);
         }
 
-        if (run.OrderingBridgeCount < 64
+        if (run.OrderingBridgeCount < HistoryRunJournal.MaximumOrderingEvidence
             && await journal.ReadOrderingBridgeAsync(run.OrderingBridgeCount + 1, cancellationToken) is not null)
         {
             return Plan(HistoryOrderingRepairPlanStatus.NeedsBridgeRecovery);

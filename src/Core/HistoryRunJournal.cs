@@ -9,7 +9,7 @@ namespace VeldeNex.Capture.Core;
 /// </summary>
 public sealed class HistoryRunJournal : IDisposable
 {
-    private const int MaximumOrderingEvidence = 64;
+    public const int MaximumOrderingEvidence = 64;
     private const string CheckpointName = "checkpoint.bin";
     private readonly byte[] _key;
     private readonly HistoryStorageQuota _quota;
