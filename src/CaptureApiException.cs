@@ -1,6 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using VeldeNex.Capture.Core;
 
 namespace VeldeNex.Capture.Infrastructure;

@@ -1,5 +1,3 @@
-using VeldeNex.Capture.Core;
-
 namespace VeldeNex.Capture.Infrastructure;
 
 public static class CaptureAuthorizationResolver {

@@ -1,5 +1,3 @@
-using VeldeNex.Capture.Core;
-
 namespace VeldeNex.Capture.Infrastructure;
 
 /// <summary>Primary-language import review model. Raw codes stay visible for troubleshooting but are never the first reason presented to the user.</summary>

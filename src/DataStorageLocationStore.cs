@@ -1,4 +1,3 @@
-using System.Data.Common;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;

@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.Data.Sqlite;
-
 namespace VeldeNex.Capture.Infrastructure;
 
 public sealed class DataStorageUnavailableException : IOException

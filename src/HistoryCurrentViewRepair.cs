@@ -1,4 +1,3 @@
-using System.Text.Json;
 using VeldeNex.Capture.Core;
 
 namespace VeldeNex.Capture.Infrastructure;

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Threading;
-using System.Text.Json;
 using VeldeNex.Capture.Core;
 
 namespace VeldeNex.Capture.Infrastructure;

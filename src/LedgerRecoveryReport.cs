@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using Microsoft.Data.Sqlite;
-
 namespace VeldeNex.Capture.Infrastructure;
 
 public sealed record LedgerRecoveryReport(
